@@ -278,9 +278,9 @@ public sealed class DatabaseService
         var code = mode == "us" ? "US" : GetSetting("homeCountryCode", "");
         var name = mode == "us" ? "United States" : GetSetting("homeCountryName", "");
         var terms = CountryLocationService.BuildLocationTerms(code, name);
-        // In home mode with no country saved, no terms come back and nothing is shown, rather than
-        // falling back to worldwide.
-        if (terms.Count == 0) return "1=0";
+        // In home mode with no country saved, nothing is shown, rather than falling back to
+        // worldwide.
+        if (terms.Count == 0 || (string.IsNullOrWhiteSpace(code) && string.IsNullOrWhiteSpace(name))) return "1=0";
 
         var clauses = new List<string>();
         for (var i = 0; i < terms.Count; i++)

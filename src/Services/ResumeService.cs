@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 
 namespace Bratafen.HireRemote.Services;
 
@@ -167,7 +168,7 @@ public sealed class ResumeService
     {
         var builder = new StringBuilder();
         using (var pdf = PdfDocument.Open(path))
-            foreach (var page in pdf.GetPages()) { builder.AppendLine(page.Text); }
+            foreach (var page in pdf.GetPages()) { builder.AppendLine(ContentOrderTextExtractor.GetText(page)); }
         return Normalize(builder.ToString());
     }
 

@@ -8,8 +8,8 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.Rendering;
 using System.Security.Cryptography;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
@@ -141,7 +141,7 @@ CREATE INDEX IF NOT EXISTS idx_resume_library_updated ON resume_library(updated_
 
  public string ExportPdf(ResumeDocument doc,string path)
  {
-  var d=new MigraDoc.DocumentObjectModel.Document();d.Info.Title=doc.Name;var t=NormalizeTemplate(doc.Template);var st=d.Styles["Normal"];st.Font.Name=t=="classic"?"Georgia":t=="compact"?"Arial":"Segoe UI";st.Font.Size=Unit.FromPoint(t=="compact"?8.7:9.5);var margin=t=="compact"?.45:.65;var s=d.AddSection();s.PageSetup.TopMargin=Unit.FromInch(t=="compact"?.42:.55);s.PageSetup.BottomMargin=Unit.FromInch(t=="compact"?.42:.55);s.PageSetup.LeftMargin=Unit.FromInch(margin);s.PageSetup.RightMargin=Unit.FromInch(margin);
+  var d=new MigraDocCore.DocumentObjectModel.Document();d.Info.Title=doc.Name;var t=NormalizeTemplate(doc.Template);var st=d.Styles["Normal"];st.Font.Name=t=="classic"?"Georgia":t=="compact"?"Arial":"Segoe UI";st.Font.Size=Unit.FromPoint(t=="compact"?8.7:9.5);var margin=t=="compact"?.45:.65;var s=d.AddSection();s.PageSetup.TopMargin=Unit.FromInch(t=="compact"?.42:.55);s.PageSetup.BottomMargin=Unit.FromInch(t=="compact"?.42:.55);s.PageSetup.LeftMargin=Unit.FromInch(margin);s.PageSetup.RightMargin=Unit.FromInch(margin);
   // In the PDF only the first contact line is large and bold, and the remaining lines are joined
   // with " | " into one smaller line.
   var lines=(doc.Contact??"").Split('\n',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries);var p=s.AddParagraph();p.Format.Alignment=ParagraphAlignment.Center;p.Format.Font.Size=Unit.FromPoint(t=="compact"?14:16);p.Format.Font.Bold=true;if(lines.Length>0)p.AddText(lines[0]);if(lines.Length>1){var c=s.AddParagraph();c.Format.Alignment=ParagraphAlignment.Center;c.Format.Font.Size=Unit.FromPoint(t=="compact"?8.2:9);c.AddText(string.Join(" | ",lines.Skip(1)));}
@@ -527,5 +527,5 @@ CREATE INDEX IF NOT EXISTS idx_resume_library_updated ON resume_library(updated_
    body.Append(p);
   }
  }
- private static void AddPdfSection(MigraDoc.DocumentObjectModel.Section section,string heading,string text,bool bullets,string template){if(string.IsNullOrWhiteSpace(text))return;var compact=template=="compact";var h=section.AddParagraph();h.Format.SpaceBefore=Unit.FromPoint(compact?4:6);h.Format.SpaceAfter=Unit.FromPoint(compact?1:2);h.Format.Font.Bold=true;h.Format.Font.Size=Unit.FromPoint(compact?9:10);h.AddText(heading);foreach(var raw in text.Split('\n').Select(x=>x.Trim()).Where(x=>x.Length>0)){var p=section.AddParagraph();p.Format.SpaceAfter=Unit.FromPoint(compact?1:1.5);if(bullets&&!Regex.IsMatch(raw,@"^[•\-]")){p.Format.LeftIndent=Unit.FromPoint(compact?7:9);p.AddText("• "+raw);}else p.AddText(raw);}}
+ private static void AddPdfSection(MigraDocCore.DocumentObjectModel.Section section,string heading,string text,bool bullets,string template){if(string.IsNullOrWhiteSpace(text))return;var compact=template=="compact";var h=section.AddParagraph();h.Format.SpaceBefore=Unit.FromPoint(compact?4:6);h.Format.SpaceAfter=Unit.FromPoint(compact?1:2);h.Format.Font.Bold=true;h.Format.Font.Size=Unit.FromPoint(compact?9:10);h.AddText(heading);foreach(var raw in text.Split('\n').Select(x=>x.Trim()).Where(x=>x.Length>0)){var p=section.AddParagraph();p.Format.SpaceAfter=Unit.FromPoint(compact?1:1.5);if(bullets&&!Regex.IsMatch(raw,@"^[•\-]")){p.Format.LeftIndent=Unit.FromPoint(compact?7:9);p.AddText("• "+raw);}else p.AddText(raw);}}
 }
