@@ -206,9 +206,6 @@ class ProxyHandler(Handler):
 class AiHandler(Handler):
     """A plain stand-in for a language model: it echoes the prompt as its answer."""
 
-    def do_GET(self):
-        self.reply(404, {"error": "not found"})
-
     def do_POST(self):
         request = json.loads(self.read_body() or b"{}")
         if urlsplit(self.path).path != "/api/generate":
