@@ -55,16 +55,8 @@ public static class ProtectedData
         if (File.Exists(path)) return Convert.FromBase64String(File.ReadAllText(path, Encoding.ASCII));
         Directory.CreateDirectory(folder);
         var key = RandomNumberGenerator.GetBytes(32);
-        try
-        {
-            using var stream = new FileStream(path, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite });
-            stream.Write(Encoding.ASCII.GetBytes(Convert.ToBase64String(key)));
-            return key;
-        }
-        catch (IOException) when (File.Exists(path))
-        {
-            // Another caller made it first.
-            return Convert.FromBase64String(File.ReadAllText(path, Encoding.ASCII));
-        }
+        using var stream = new FileStream(path, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite });
+        stream.Write(Encoding.ASCII.GetBytes(Convert.ToBase64String(key)));
+        return key;
     }
 }

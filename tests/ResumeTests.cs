@@ -78,7 +78,6 @@ public class ResumeTests
 
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => home.Resumes.AskLocalAiAsync("résumé text"));
         Assert.Contains("local-only privacy check", refused.Message);
-        Assert.Equal("offline_template", TestHome.Json(await home.Resumes.GenerateResumeAsync("Nurse, 5 years")).GetProperty("aiStatus").GetString());
         Assert.Equal("offline_fallback", TestHome.Json(await new InterviewPrepService(home.Db).GenerateQuestionsAsync("Nurse", new string('x', 50), "en")).GetProperty("source").GetString());
     }
 

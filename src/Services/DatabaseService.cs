@@ -279,8 +279,9 @@ public sealed class DatabaseService
         var name = mode == "us" ? "United States" : GetSetting("homeCountryName", "");
         var terms = CountryLocationService.BuildLocationTerms(code, name);
         // In home mode with no country saved, nothing is shown, rather than falling back to
-        // worldwide.
-        if (terms.Count == 0 || (string.IsNullOrWhiteSpace(code) && string.IsNullOrWhiteSpace(name))) return "1=0";
+        // worldwide (the terms always hold the worldwide phrases).
+        if (string.IsNullOrWhiteSpace(code) && string.IsNullOrWhiteSpace(name)) return "1=0";
+        if (terms.Count == 0) return "1=0";
 
         var clauses = new List<string>();
         for (var i = 0; i < terms.Count; i++)
