@@ -51,6 +51,8 @@ public class JobTests
         Assert.DoesNotContain("RemoteJobs.org", old);
         // The non-remote Arbeitnow entry and the junk Remote OK entry are never stored.
         Assert.DoesNotContain(jobs, j => j.Title is "Office Accountant" or "Job Title");
+        // A posting without a category is classified by its title.
+        Assert.Equal("Marketing", jobs.Single(j => j.Title == "Social Media Associate").Category);
         // Links on an employer's own domain and over plain http get lower trust levels.
         Assert.Equal("Review", jobs.First(j => j.Url.StartsWith("https://careers.brightdesk.example/")).SecurityLabel);
         Assert.Equal("High Risk", jobs.First(j => j.Url.StartsWith("http://jobs.quarry-analytics.example/")).SecurityLabel);
@@ -123,6 +125,12 @@ public class JobTests
         home.Db.SetSetting("homeCountryCode", "DE");
         home.Db.SetSetting("homeCountryName", "Germany");
         Assert.Equal(["Backend Engineer", "Support Agent"], home.Db.GetJobs("All", null).Select(j => j.Title).Order());
+
+        // Jobs for EU residents are not shown to a user from a European country outside the EU.
+        Store(home, "Data Analyst", "Data & AI", "EU only", "https://jobicy.com/jobs/5");
+        home.Db.SetSetting("homeCountryCode", "GB");
+        home.Db.SetSetting("homeCountryName", "United Kingdom");
+        Assert.Equal("Backend Engineer", Assert.Single(home.Db.GetJobs("All", null)).Title);
 
         // Home mode with no country saved shows nothing rather than everything.
         home.Db.SetSetting("homeCountryCode", "");

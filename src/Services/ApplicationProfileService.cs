@@ -139,6 +139,8 @@ ON CONFLICT(id) DO UPDATE SET profile_cipher=excluded.profile_cipher, updated_at
             if (info.Length > 10 * 1024 * 1024) throw new InvalidDataException("Resume must be 10 MB or smaller.");
             var encrypted = ProtectedData.Protect(File.ReadAllBytes(sourcePath), ResumeEntropy, DataProtectionScope.CurrentUser);
             // This overwrites the single stored résumé, so only one résumé is kept at a time.
+            // The hidden mark set below is cleared first, as Windows refuses to overwrite a hidden file.
+            if (File.Exists(_resumeCipherPath)) File.SetAttributes(_resumeCipherPath, File.GetAttributes(_resumeCipherPath) & ~FileAttributes.Hidden);
             File.WriteAllBytes(_resumeCipherPath, encrypted);
             try { File.SetAttributes(_resumeCipherPath, File.GetAttributes(_resumeCipherPath) | FileAttributes.Hidden); } catch { }
             profile.ResumeName = Path.GetFileName(sourcePath);

@@ -65,7 +65,9 @@ namespace Bratafen.HireRemote.Services
             foreach (var alias in Aliases(normalized)) terms.Add(alias);
 
             // Broad regional interpretations.
-            if (Europe.Contains(normalized)) { terms.Add("Europe"); terms.Add("European Union"); terms.Add("EU only"); terms.Add("EMEA"); }
+            if (Europe.Contains(normalized)) { terms.Add("Europe"); terms.Add("EMEA"); }
+            // The EU-only phrasings apply to EU members alone, not to Britain, Norway or Switzerland.
+            if (EuropeanUnion.Contains(normalized)) { terms.Add("European Union"); terms.Add("EU only"); }
             // Some codes belong to more than one group (CY, EG, MX) and pick up every matching
             // region. The set keeps repeated terms such as "EMEA" only once.
             if (MiddleEast.Contains(normalized)) { terms.Add("Middle East"); terms.Add("EMEA"); }
@@ -105,6 +107,7 @@ namespace Bratafen.HireRemote.Services
         };
 
         private static readonly HashSet<string> Europe = Set("AL AD AT BY BE BA BG HR CY CZ DK EE FI FR DE GR HU IS IE IT XK LV LI LT LU MT MD MC ME NL MK NO PL PT RO RU SM RS SK SI ES SE CH UA GB VA");
+        private static readonly HashSet<string> EuropeanUnion = Set("AT BE BG HR CY CZ DK EE FI FR DE GR HU IE IT LV LT LU MT NL PL PT RO SK SI ES SE");
         private static readonly HashSet<string> MiddleEast = Set("BH CY EG IR IQ IL JO KW LB OM PS QA SA SY TR AE YE");
         private static readonly HashSet<string> Africa = Set("DZ AO BJ BW BF BI CV CM CF TD KM CD CG CI DJ EG GQ ER SZ ET GA GM GH GN GW KE LS LR LY MG MW ML MR MU MA MZ NA NE NG RW ST SN SC SL SO ZA SS SD TZ TG TN UG ZM ZW");
         private static readonly HashSet<string> AsiaPacific = Set("AF AU BD BT BN KH CN FJ HK IN ID JP KI KP KR LA MO MY MV MH FM MN MM NR NP NZ PK PW PG PH WS SG SB LK TW TH TL TO TV VU VN");

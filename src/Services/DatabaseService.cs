@@ -255,7 +255,8 @@ public sealed class DatabaseService
         command.Parameters.AddWithValue("$location", job.Location);
         command.Parameters.AddWithValue("$description", job.Description);
         command.Parameters.AddWithValue("$url", job.Url);
-        command.Parameters.AddWithValue("$published", (object?)job.PublishedAt?.ToString("O") ?? DBNull.Value);
+        // Stored in UTC like added_at, so the text ordering by date in GetJobs follows time order.
+        command.Parameters.AddWithValue("$published", (object?)job.PublishedAt?.ToUniversalTime().ToString("O") ?? DBNull.Value);
         command.Parameters.AddWithValue("$added", now.ToString("O"));
         command.Parameters.AddWithValue("$seen", now.ToString("O"));
         command.Parameters.AddWithValue("$expires", expires.ToString("O"));

@@ -48,7 +48,8 @@ public sealed class InterviewPrepService
             if (results.Count < 8) throw new InvalidOperationException("Private AI returned too few usable questions.");
             return new { source = "private_ai", questions = results, notice = LocalizedNotice(language, true) };
         }
-        catch
+        // A cancellation by the caller reaches the caller instead of producing fallback questions.
+        catch when (!ct.IsCancellationRequested)
         {
             var fallback = BuildFallback(title, description, language).Take(18).ToList();
             return new { source = "offline_fallback", questions = fallback, notice = LocalizedNotice(language, false) };

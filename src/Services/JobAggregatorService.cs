@@ -538,7 +538,9 @@ public sealed class JobAggregatorService
         var value = title.ToLowerInvariant();
         // The first matching rule wins, so the order of these lines decides ties. For example,
         // "security engineer" lands in Cybersecurity, not in Software & IT.
-        if (Has(value, "security", "cyber", "soc", "iam", "penetration", "infosec")) return "Cybersecurity";
+        // The short tokens "soc" and "iam" must stand as whole words, so "associate", "social" or
+        // "Miami" do not match.
+        if (Has(value, "security", "cyber", "penetration", "infosec") || Regex.IsMatch(value, @"\b(soc|iam)\b")) return "Cybersecurity";
         if (Has(value, "software", "developer", "engineer", "devops", "sre", "cloud", "programmer", "frontend", "backend", "full stack")) return "Software & IT";
         // Trailing spaces in "ai " and "bi " require a following space, so they do not match
         // inside words such as "mail" or "bin". They also miss when the token ends the title.

@@ -187,6 +187,9 @@ public sealed class ResumeService
     private static string ExtractRtf(string path)
     {
         var raw = File.ReadAllText(path);
+        // Destination groups (font, colour and style tables, document info and "\*" groups) hold no
+        // body text and are dropped whole, nested groups included.
+        raw = Regex.Replace(raw, @"\{\\(?:\*\\[a-zA-Z]+|fonttbl|colortbl|stylesheet|info)(?>[^{}]+|\{(?<d>)|\}(?<-d>))*(?(d)(?!))\}", "");
         // Turns paragraph markers into newlines before the general control-word strip below would
         // delete them.
         var stripped = Regex.Replace(raw, @"\\par[d]?\b", "\n", RegexOptions.IgnoreCase);

@@ -260,7 +260,8 @@ CREATE INDEX IF NOT EXISTS idx_resume_library_updated ON resume_library(updated_
   // Many resume parsers flatten the two-column layout, placing the first heading
   // at the end of the prior line. Split only at real headings, so bullets and
   // ordinary prose survive intact.
-  const string headingPattern=@"(?i)(?<!^)(?:[ \t]{2,}|\n)?(?=(PROFESSIONAL SUMMARY|CAREER SUMMARY|SUMMARY|PROFESSIONAL PROFILE|PROFILE|OBJECTIVE|CORE SKILLS|TECHNICAL SKILLS|SKILLS|CORE COMPETENCIES|COMPETENCIES|TECHNOLOGIES|AREAS OF EXPERTISE|PROFESSIONAL EXPERIENCE|WORK EXPERIENCE|EXPERIENCE|EMPLOYMENT HISTORY|WORK HISTORY|CAREER HISTORY|EDUCATION|ACADEMIC BACKGROUND|CERTIFICATIONS|CERTIFICATES|LICENSES|LICENSURES|PROJECTS|SELECTED PROJECTS|KEY PROJECTS)\s*(?:[:\-]|\n))";
+  // A heading must follow a line break or a gap of two or more spaces or tabs.
+  const string headingPattern=@"(?i)(?<!^)(?:[ \t]{2,}|\n)(?=(PROFESSIONAL SUMMARY|CAREER SUMMARY|SUMMARY|PROFESSIONAL PROFILE|PROFILE|OBJECTIVE|CORE SKILLS|TECHNICAL SKILLS|SKILLS|CORE COMPETENCIES|COMPETENCIES|TECHNOLOGIES|AREAS OF EXPERTISE|PROFESSIONAL EXPERIENCE|WORK EXPERIENCE|EXPERIENCE|EMPLOYMENT HISTORY|WORK HISTORY|CAREER HISTORY|EDUCATION|ACADEMIC BACKGROUND|CERTIFICATIONS|CERTIFICATES|LICENSES|LICENSURES|PROJECTS|SELECTED PROJECTS|KEY PROJECTS)\s*(?:[:\-]|\n))";
   // Without RegexOptions.Multiline, (?<!^) only excludes the very start of the text. Each heading
   // found elsewhere is pushed onto its own line, consuming a preceding run of two or more spaces
   // or tabs, or a newline.
@@ -275,9 +276,10 @@ CREATE INDEX IF NOT EXISTS idx_resume_library_updated ON resume_library(updated_
   {
    var line=rawLine.Trim();
    if(line.Length==0)continue;
-   // A line counts as a heading only if, after normalisation, it equals one of the names in
-   // HeadingToSection. "Skills and Tools", for example, is treated as body text.
-   var heading=HeadingToSection(NormalizeHeading(line));
+   // A line counts as a heading only if, after normalisation, it or its text before a colon
+   // equals one of the names in HeadingToSection. "Skills and Tools", for example, is treated as
+   // body text, and "Skills: C#, SQL" as the heading with its content.
+   var heading=HeadingToSection(NormalizeHeading(line.Split(':',2)[0]));
    if(heading.Length>0)
    {
     current=heading;
