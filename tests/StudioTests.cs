@@ -37,9 +37,9 @@ public class StudioTests
         home.Studio.RecalculateAts(doc);
         Assert.Equal((100, 0), (doc.AtsScore, doc.MissingKeywords.Count));
 
-        // Two-word headings, prose that ends in a heading word, and "Heading: text" lines.
-        var parsed = await home.Studio.BuildAsync(new ResumeStudioRequest { TargetRole = "Platform Engineer", SourceResumePath = home.WriteFile("cv.txt", "Jane Doe\nSUMMARY\nBackend engineer who loves education\nWORK EXPERIENCE\nNorthwind Labs - Engineer\nProjects: Billing API") });
-        Assert.Equal(("Backend engineer who loves education", "Northwind Labs - Engineer", "", "Billing API"), (parsed.Summary, parsed.Experience, parsed.Education, parsed.Projects));
+        // Two-word headings, prose that ends in a heading word, "Heading: text" lines and a bullet that is not one.
+        var parsed = await home.Studio.BuildAsync(new ResumeStudioRequest { TargetRole = "Platform Engineer", SourceResumePath = home.WriteFile("cv.txt", "Jane Doe\nSUMMARY\nBackend engineer who loves education\nWORK EXPERIENCE\nNorthwind Labs - Engineer\n- Technologies: Python\n- Built billing\nProjects: Billing API") });
+        Assert.Equal(("Backend engineer who loves education", "Northwind Labs - Engineer\n- Technologies: Python\n- Built billing", "", "Billing API"), (parsed.Summary, parsed.Experience, parsed.Education, parsed.Projects));
     }
 
     [Fact]

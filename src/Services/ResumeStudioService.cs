@@ -276,10 +276,11 @@ CREATE INDEX IF NOT EXISTS idx_resume_library_updated ON resume_library(updated_
   {
    var line=rawLine.Trim();
    if(line.Length==0)continue;
-   // A line counts as a heading only if, after normalisation, it or its text before a colon
-   // equals one of the names in HeadingToSection. "Skills and Tools", for example, is treated as
-   // body text, and "Skills: C#, SQL" as the heading with its content.
-   var heading=HeadingToSection(NormalizeHeading(line.Split(':',2)[0]));
+   // A line counts as a heading only if, after normalisation, it or, when it starts with a word,
+   // its text before a colon equals one of the names in HeadingToSection. "Skills and Tools", for
+   // example, is treated as body text, "Skills: C#, SQL" as the heading with its content, and the
+   // bullet "- Technologies: Python" as body text.
+   var heading=HeadingToSection(NormalizeHeading(Regex.Replace(line,@"^(\w[^:]*):.*","$1")));
    if(heading.Length>0)
    {
     current=heading;
