@@ -15,7 +15,6 @@ public class ResumeTests
         Assert.Equal(TestHome.SampleResume, home.Resumes.ExtractText(home.WriteFile("cv.TXT", TestHome.SampleResume)));
         Assert.Equal("# Jane Doe", home.Resumes.ExtractText(home.WriteFile("cv.md", "# Jane Doe")));
         var rtf = home.Resumes.ExtractText(home.WriteFile("cv.rtf", @"{\rtf1\ansi{\fonttbl{\f0\fswiss Arial;}}{\stylesheet{\s0 Normal;}}\f0 Jane Doe\par Caf\'e9 owner \{since 2019\}\par}"));
-        Assert.Contains("Jane Doe\n", rtf);
         Assert.Contains("Café owner since 2019", rtf);
         Assert.StartsWith("Jane Doe\n", rtf);
         Assert.Throws<NotSupportedException>(() => home.Resumes.ExtractText(home.WriteFile("cv.odt", "x")));

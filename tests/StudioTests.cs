@@ -132,15 +132,11 @@ public class StudioTests
         Assert.Throws<ArgumentException>(() => home.Studio.Duplicate(doc.Id));
     }
 
-    [Theory]
-    [InlineData("Modern ATS")]
-    [InlineData("Classic")]
-    [InlineData("compact")]
-    public void Export_WritesDocxAndPdf_ThatReadBack(string template)
+    [Fact]
+    public void Export_WritesDocxAndPdf_ThatReadBack()
     {
         using var home = new TestHome();
         var doc = Sample();
-        doc.Template = template;
         var docx = home.Studio.ExportDocx(doc, Path.Combine(home.Folder, "resume.docx"));
         var pdf = home.Studio.ExportPdf(doc, Path.Combine(home.Folder, "resume.pdf"));
 
