@@ -372,12 +372,12 @@ public sealed class DatabaseService
         }
 
         var total = Count("expires_at >= $now", "dashTotal", ("$now", now));
-        var checked0 = Count("expires_at >= $now AND security_score >= 70", "dashChecked", ("$now", now));
+        var checkedJobs = Count("expires_at >= $now AND security_score >= 70", "dashChecked", ("$now", now));
         var week = Count("added_at >= $week AND expires_at >= $now", "dashAdded", ("$week", weekAgo), ("$now", now));
         using var applicationsCommand = connection.CreateCommand();
         applicationsCommand.CommandText = "SELECT COUNT(*) FROM applications";
         var apps = Convert.ToInt64(applicationsCommand.ExecuteScalar() ?? 0L);
-        return (total, checked0, week, apps);
+        return (total, checkedJobs, week, apps);
     }
 
     /// <summary>
