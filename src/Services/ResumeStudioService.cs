@@ -157,12 +157,12 @@ CREATE INDEX IF NOT EXISTS idx_resume_library_updated ON resume_library(updated_
  /// </summary>
  public void RecalculateAts(ResumeDocument doc)
  {
-  var job=ExtractKeywords(doc.JobDescription,30);var hay=string.Join(" ",new[]{doc.Summary,doc.Skills,doc.Experience,doc.Education,doc.Certifications,doc.Projects}).ToLowerInvariant();
+  var jobKeywords=ExtractKeywords(doc.JobDescription,30);var hay=string.Join(" ",new[]{doc.Summary,doc.Skills,doc.Experience,doc.Education,doc.Certifications,doc.Projects}).ToLowerInvariant();
   // Matching uses whole-word regex boundaries against the lowercased resume text. Only the first
   // 15 misses are kept for display.
-  doc.MatchedKeywords=job.Where(k=>Regex.IsMatch(hay,@"\b"+Regex.Escape(k.ToLowerInvariant())+@"\b",RegexOptions.IgnoreCase)).ToList();doc.MissingKeywords=job.Except(doc.MatchedKeywords,StringComparer.OrdinalIgnoreCase).Take(15).ToList();
+  doc.MatchedKeywords=jobKeywords.Where(k=>Regex.IsMatch(hay,@"\b"+Regex.Escape(k.ToLowerInvariant())+@"\b",RegexOptions.IgnoreCase)).ToList();doc.MissingKeywords=jobKeywords.Except(doc.MatchedKeywords,StringComparer.OrdinalIgnoreCase).Take(15).ToList();
   // Projects and certifications add to keyword matches but never to the section part of the score.
-  var keywordScore=job.Count==0?70:(int)Math.Round(100.0*doc.MatchedKeywords.Count/job.Count);var sectionScore=new[]{doc.Summary,doc.Skills,doc.Experience,doc.Education}.Count(x=>!string.IsNullOrWhiteSpace(x));doc.AtsScore=Math.Clamp((int)Math.Round(keywordScore*.75+(sectionScore/4.0)*25),0,100);
+  var keywordScore=jobKeywords.Count==0?70:(int)Math.Round(100.0*doc.MatchedKeywords.Count/jobKeywords.Count);var filledSections=new[]{doc.Summary,doc.Skills,doc.Experience,doc.Education}.Count(x=>!string.IsNullOrWhiteSpace(x));doc.AtsScore=Math.Clamp((int)Math.Round(keywordScore*.75+(filledSections/4.0)*25),0,100);
  }
 
  /// <summary>
@@ -456,7 +456,7 @@ CREATE INDEX IF NOT EXISTS idx_resume_library_updated ON resume_library(updated_
   // commands share c.
   if(doc.Id<=0)
   {
-   using var cmd=c.CreateCommand();cmd.CommandText="INSERT INTO resume_library(name,resume_json,created_at,updated_at) VALUES($n,$j,$c,$u);";cmd.Parameters.AddWithValue("$n",doc.Name);cmd.Parameters.AddWithValue("$j",json);cmd.Parameters.AddWithValue("$c",doc.CreatedAt);cmd.Parameters.AddWithValue("$u",doc.UpdatedAt);cmd.ExecuteNonQuery();using var id=c.CreateCommand();id.CommandText="SELECT last_insert_rowid();";doc.Id=Convert.ToInt64(id.ExecuteScalar()??0);
+   using var cmd=c.CreateCommand();cmd.CommandText="INSERT INTO resume_library(name,resume_json,created_at,updated_at) VALUES($n,$j,$c,$u);";cmd.Parameters.AddWithValue("$n",doc.Name);cmd.Parameters.AddWithValue("$j",json);cmd.Parameters.AddWithValue("$c",doc.CreatedAt);cmd.Parameters.AddWithValue("$u",doc.UpdatedAt);cmd.ExecuteNonQuery();using var idCommand=c.CreateCommand();idCommand.CommandText="SELECT last_insert_rowid();";doc.Id=Convert.ToInt64(idCommand.ExecuteScalar()??0);
   }
   else{using var cmd=c.CreateCommand();cmd.CommandText="UPDATE resume_library SET name=$n,resume_json=$j,updated_at=$u WHERE id=$id;";cmd.Parameters.AddWithValue("$id",doc.Id);cmd.Parameters.AddWithValue("$n",doc.Name);cmd.Parameters.AddWithValue("$j",json);cmd.Parameters.AddWithValue("$u",doc.UpdatedAt);cmd.ExecuteNonQuery();}
   // Protect the complete JSON row. DPAPI is tied to the current Windows user, so
