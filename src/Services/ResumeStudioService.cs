@@ -112,22 +112,22 @@ CREATE INDEX IF NOT EXISTS idx_resume_library_updated ON resume_library(updated_
   using var wd=WordprocessingDocument.Create(path,WordprocessingDocumentType.Document);var main=wd.AddMainDocumentPart();main.Document=new Wd.Document(new Wd.Body());var body=main.Document.Body!;
   var t=NormalizeTemplate(doc.Template);
   var font=t switch{"classic"=>"Georgia","compact"=>"Arial",_=>"Aptos"};
-  // OpenXML font sizes are in half-points, so "19" is 9.5 pt and "30" is 15 pt.
-  var baseSize=t=="compact"?"18":"19";
-  var headingSize=t=="compact"?"19":"20";
-  var nameSize=t=="compact"?"27":"30";
-  var roleSize=t=="compact"?"19":"21";
+  // OpenXML font sizes are in half-points, so 19 is 9.5 pt and 30 is 15 pt.
+  var baseSize=t=="compact"?18:19;
+  var headingSize=t=="compact"?19:20;
+  var nameSize=t=="compact"?27:30;
+  var roleSize=t=="compact"?19:21;
   // Margins are in twentieths of a point: 720 is half an inch, and 500 is about 0.35 inch.
   var margin=t=="compact"?"500":"720";
   // Every contact line becomes its own bold, centred paragraph at name size.
-  AddDocxParagraph(body,doc.Contact,int.Parse(nameSize),true,Wd.JustificationValues.Center,font);
-  AddDocxParagraph(body,doc.TargetRole,int.Parse(roleSize),false,Wd.JustificationValues.Center,font);
-  AddDocxSection(body,ResumeHeading(doc.Language,"summary"),doc.Summary,false,font,int.Parse(baseSize),int.Parse(headingSize));
-  AddDocxSection(body,ResumeHeading(doc.Language,"skills"),doc.Skills,false,font,int.Parse(baseSize),int.Parse(headingSize));
-  AddDocxSection(body,ResumeHeading(doc.Language,"experience"),doc.Experience,true,font,int.Parse(baseSize),int.Parse(headingSize));
-  AddDocxSection(body,ResumeHeading(doc.Language,"education"),doc.Education,true,font,int.Parse(baseSize),int.Parse(headingSize));
-  AddDocxSection(body,ResumeHeading(doc.Language,"certifications"),doc.Certifications,true,font,int.Parse(baseSize),int.Parse(headingSize));
-  AddDocxSection(body,ResumeHeading(doc.Language,"projects"),doc.Projects,true,font,int.Parse(baseSize),int.Parse(headingSize));
+  AddDocxParagraph(body,doc.Contact,nameSize,true,Wd.JustificationValues.Center,font);
+  AddDocxParagraph(body,doc.TargetRole,roleSize,false,Wd.JustificationValues.Center,font);
+  AddDocxSection(body,ResumeHeading(doc.Language,"summary"),doc.Summary,false,font,baseSize,headingSize);
+  AddDocxSection(body,ResumeHeading(doc.Language,"skills"),doc.Skills,false,font,baseSize,headingSize);
+  AddDocxSection(body,ResumeHeading(doc.Language,"experience"),doc.Experience,true,font,baseSize,headingSize);
+  AddDocxSection(body,ResumeHeading(doc.Language,"education"),doc.Education,true,font,baseSize,headingSize);
+  AddDocxSection(body,ResumeHeading(doc.Language,"certifications"),doc.Certifications,true,font,baseSize,headingSize);
+  AddDocxSection(body,ResumeHeading(doc.Language,"projects"),doc.Projects,true,font,baseSize,headingSize);
   body.Append(new Wd.SectionProperties(new Wd.PageMargin{
    Top=int.Parse(margin),
    Right=uint.Parse(margin),
@@ -510,7 +510,7 @@ CREATE INDEX IF NOT EXISTS idx_resume_library_updated ON resume_library(updated_
  /// trailing dots and dashes trimmed and stop words removed. They are ranked by frequency, with
  /// ties going to the longer word.
  /// </summary>
- private static List<string> ExtractKeywords(string text,int max){var stop=new HashSet<string>(new[]{"about","after","also","and","are","been","being","company","from","have","into","job","other","remote","role","that","their","they","this","will","with","work","working","years","your","you","the","for","our","who","but","not","all","can","skills","experience","required","preferred"});return Regex.Matches((text??"").ToLowerInvariant(),@"\b[a-z][a-z0-9+#.-]{2,}\b").Cast<System.Text.RegularExpressions.Match>().Select(m=>m.Value.Trim('.','-')).Where(w=>w.Length>=3&&!stop.Contains(w)).GroupBy(w=>w).OrderByDescending(g=>g.Count()).ThenByDescending(g=>g.Key.Length).Take(max).Select(g=>g.Key).ToList();}
+ private static List<string> ExtractKeywords(string text,int max){var stop=new HashSet<string>(new[]{"about","after","also","and","are","been","being","company","from","have","into","job","other","remote","role","that","their","they","this","will","with","work","working","years","your","you","the","for","our","who","but","not","all","can","skills","experience","required","preferred"});return Regex.Matches((text??"").ToLowerInvariant(),@"\b[a-z][a-z0-9+#.-]{2,}\b").Select(m=>m.Value.Trim('.','-')).Where(w=>w.Length>=3&&!stop.Contains(w)).GroupBy(w=>w).OrderByDescending(g=>g.Count()).ThenByDescending(g=>g.Key.Length).Take(max).Select(g=>g.Key).ToList();}
  private static void AddDocxParagraph(Wd.Body body,string text,int halfPoints,bool bold,Wd.JustificationValues align,string font){if(string.IsNullOrWhiteSpace(text))return;foreach(var part in text.Split('\n')){var p=new Wd.Paragraph(new Wd.ParagraphProperties(new Wd.Justification{Val=align}));var rp=new Wd.RunProperties(new Wd.RunFonts{Ascii=font,HighAnsi=font},new Wd.FontSize{Val=halfPoints.ToString()});if(bold)rp.Append(new Wd.Bold());p.Append(new Wd.Run(rp,new Wd.Text(part){Space=SpaceProcessingModeValues.Preserve}));body.Append(p);}}
  private static void AddDocxSection(Wd.Body body,string heading,string text,bool lines,string font,int bodySize,int headingSize)
  {
