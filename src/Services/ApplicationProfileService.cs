@@ -53,11 +53,10 @@ namespace Bratafen.HireRemote.Services
         public ApplicationProfileView GetPublic()
         {
             var p = Get();
-            string updated = "";
             using var c = _db.Open();
             using var cmd = c.CreateCommand();
             cmd.CommandText = "SELECT updated_at FROM application_profile WHERE id=1 LIMIT 1;";
-            updated = cmd.ExecuteScalar()?.ToString() ?? "";
+            var updated = cmd.ExecuteScalar()?.ToString() ?? "";
             return ToView(p, updated);
         }
 
@@ -181,8 +180,8 @@ ON CONFLICT(id) DO UPDATE SET profile_cipher=excluded.profile_cipher, updated_at
         /// </summary>
         private static string Clean(string? value, int max)
         {
-            var x = (value ?? "").Trim();
-            return x.Length <= max ? x : x[..max];
+            var trimmed = (value ?? "").Trim();
+            return trimmed.Length <= max ? trimmed : trimmed[..max];
         }
     }
 }
