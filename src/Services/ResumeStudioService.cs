@@ -96,7 +96,7 @@ CREATE INDEX IF NOT EXISTS idx_resume_library_updated ON resume_library(updated_
  /// A row that cannot be decrypted or parsed is listed with an empty document rather than being
  /// skipped.
  /// </summary>
- public IReadOnlyList<object> List(){var o=new List<object>();using var c=_db.Open();using var cmd=c.CreateCommand();cmd.CommandText="SELECT id,name,resume_json,updated_at FROM resume_library ORDER BY updated_at DESC;";using var r=cmd.ExecuteReader();while(r.Read()){var d=DeserializeStored(r.GetString(2))??new ResumeDocument();o.Add(new{id=r.GetInt64(0),name=r.GetString(1),targetRole=d.TargetRole,atsScore=d.AtsScore,updatedAt=r.GetString(3),resume=d});}return o;}
+ public IReadOnlyList<object> List(){var rows=new List<object>();using var c=_db.Open();using var cmd=c.CreateCommand();cmd.CommandText="SELECT id,name,resume_json,updated_at FROM resume_library ORDER BY updated_at DESC;";using var r=cmd.ExecuteReader();while(r.Read()){var d=DeserializeStored(r.GetString(2))??new ResumeDocument();rows.Add(new{id=r.GetInt64(0),name=r.GetString(1),targetRole=d.TargetRole,atsScore=d.AtsScore,updatedAt=r.GetString(3),resume=d});}return rows;}
  /// <summary>
  /// Id is reset to 0 so that Save inserts a new row instead of overwriting the source.
  /// </summary>
